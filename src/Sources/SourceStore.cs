@@ -25,3 +25,9 @@ public sealed class PlayableSource
     /// </summary>
     public override string ToString() => string.IsNullOrWhiteSpace(Title) ? Url : Title;
 }
+
+public enum SourceKind
+{
+    Single,
+    Series
+}
