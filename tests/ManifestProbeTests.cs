@@ -74,6 +74,8 @@ public sealed class ManifestProbeTests
         Assert.Equal("未发现可安全删除的插播块", SkipOf(Media("main1.ts", "main2.ts", "ad1.ts", "ad2.ts", "|", "main3.ts")));
         Assert.Equal("未发现可安全删除的插播块", SkipOf(Media("main1.ts", "main2.ts", "|", "ad1.ts", "|", "main3.ts")));
         Assert.Equal("未发现可安全删除的插播块", SkipOf(Media("main1.ts", "main2.ts", "main3.ts", "|", "ad1.ts", "ad2.ts")));
+        Assert.Equal("未发现可安全删除的插播块", SkipOf(Media("ad1.ts", "ad2.ts", "|", "main1.ts", "main2.ts", "main3.ts")
+            .Replace("#EXTM3U", "#EXTM3U\n#EXT-X-DISCONTINUITY-SEQUENCE:1")));
         Assert.Equal("将删除 13/28 片，超过安全阈值", SkipOf(Media([.. mains, "|", .. ads, "|", "main1.ts"])));
         var skipped = ManifestProbe.Filter("#EXTM3U\n", Base);
         Assert.Equal(("#EXTM3U\n", false), (skipped.Text, skipped.Changed));

@@ -69,7 +69,7 @@ public static class ManifestProbe
                 result.MediaSequence = ParseInt(AfterColon(line));
                 continue;
             }
-            if (line.StartsWith("#EXT-X-DISCONTINUITY", StringComparison.OrdinalIgnoreCase))
+            if (line.Equals("#EXT-X-DISCONTINUITY", StringComparison.OrdinalIgnoreCase))
             {
                 // Only the most recent discontinuity before a segment is kept. Several in a row
                 // still each count towards DiscontinuityCount.
