@@ -31,6 +31,9 @@ public partial class App : Application
         // whether this process runs the pipe server.
         _mutex = new Mutex(true, MutexName, out bool first);
         _ownsPipe = first;
+        // A later process lets its handle go at once: held, it would keep the mutex alive after the
+        // first process exits, and no launch would be first again while this one stays open.
+        if (!first) { _mutex.Dispose(); _mutex = null; }
 
         if (first)
         {
