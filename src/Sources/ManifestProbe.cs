@@ -172,7 +172,6 @@ public static class ManifestProbe
             if (entries.Count > 0 && top.Value * 2 >= entries.Count) majorityStem = top.Key;
         }
 
-        var segments = result.Segments;
         for (int i = 0; i < entries.Count; i++)
         {
             var e = entries[i];
@@ -201,7 +200,7 @@ public static class ManifestProbe
                 !host.Equals(majorityHost, StringComparison.OrdinalIgnoreCase))
                 segment.Flags.Add("cross-host");
             if (!HasKnownExt(fileName)) segment.Flags.Add("odd-ext");
-            segments.Add(segment);
+            result.Segments.Add(segment);
         }
         return result;
     }
